@@ -97,12 +97,12 @@ namespace FenviVio {
                 return;
             }
             // Logo: medido para centrar "FenviVio" entero
-            Size sz1 = TextRenderer.MeasureText(g, "DT", Ui.LogoBold, Size.Empty, TextFormatFlags.NoPadding);
-            Size sz2 = TextRenderer.MeasureText(g, "Player", Ui.LogoLight, Size.Empty, TextFormatFlags.NoPadding);
+            Size sz1 = TextRenderer.MeasureText(g, "Fenvi", Ui.LogoBold, Size.Empty, TextFormatFlags.NoPadding);
+            Size sz2 = TextRenderer.MeasureText(g, "Vio", Ui.LogoLight, Size.Empty, TextFormatFlags.NoPadding);
             int lx = cx - (sz1.Width + sz2.Width) / 2;
             int ly = cy - Ui.S(120);
-            TextRenderer.DrawText(g, "DT", Ui.LogoBold, new Point(lx, ly), Theme.Text, TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(g, "Player", Ui.LogoLight, new Point(lx + sz1.Width, ly), Theme.Accent, TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, "Fenvi", Ui.LogoBold, new Point(lx, ly), Theme.Text, TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, "Vio", Ui.LogoLight, new Point(lx + sz1.Width, ly), Theme.Accent, TextFormatFlags.NoPadding);
             int hy = cy - Ui.S(40);
             TextRenderer.DrawText(g, "Arrastra aquí cualquier vídeo o audio", Ui.Lead, new Rectangle(0, hy, Width, Ui.S(30)), Theme.Text, tf);
             TextRenderer.DrawText(g, "ProRes, DNxHR, H.264, H.265, MXF, MKV, AVI, WAV, AIFF… se abre al instante.", Ui.Body, new Rectangle(0, cy - Ui.S(6), Width, Ui.S(22)), Theme.Muted, tf);

@@ -5,6 +5,9 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace FenviVio {
+    // libmpv's mpv_format.
+    internal enum MpvFormat { None = 0, String = 1, OsdString = 2, Flag = 3, Int64 = 4, Double = 5, Node = 6, NodeArray = 7, NodeMap = 8, ByteArray = 9 }
+
     // Mínimo contacto con libmpv-2.dll.
     internal sealed class Mpv : IDisposable {
         private const string Lib = "libmpv-2.dll";
