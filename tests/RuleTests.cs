@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.IO;
+using FenviVio;
+using Xunit;
+
+// The rules that the jobs rest on.
+public class RuleTests
+{
+    [Fact]
+    public void TimecodeIsReadFromTmcdAndCountedWithAndWithoutDropFrame()
+    {
+        var tc = MovTimecode.Read(Player.Clip);
+        Assert.Equal((90000L, 25, false), (tc.StartFrame, tc.Fps, tc.DropFrame));
+        Assert.Null(MovTimecode.Read(Player.Second));
+        Assert.Equal(107892, MovTimecode.ToFrames(1, 0, 0, 0, 30, true));
+        Assert.Equal("00:10:00;00", MovTimecode.Format(17982, 30, true));
+        Assert.Equal("00:01:00;02", MovTimecode.Format(1800, 30, true));
+        Assert.Equal("00:01:12:00", MovTimecode.Format(1800, 25));
+    }
+
+    [Fact]
+    public void MarkersAreStoredCleanedAndExportedAsEdlAndXml()
+    {
+        string media = Path.Combine(Player.TempDir(), "plano.mov");
+        MarkerStore.Save(media, new List<Marker> { new Marker { Frame = 50, Name = "b\tc" }, new Marker { Frame = 3, Name = "a|z" } });
+        var back = MarkerStore.Load(media);
+        Assert.Equal(new[] { "a|z", "b c" }, back.ConvertAll(m => m.Name));
+        var clip = new MarkerClip { Path = media, Fps = 25, Frames = 100, Width = 320, Height = 240 };
+        string edl = media + ".edl", xml = media + ".xml";
+        MarkerExport.WriteEdl(edl, clip, back);
+        Assert.Contains("001  001      V     C        01:00:00:03 01:00:00:04", File.ReadAllText(edl));
+        Assert.Contains("|M:a/z |D:1", File.ReadAllText(edl));
+        MarkerExport.WriteXml(xml, clip, back);
+        Assert.Contains("<timebase>25</timebase><ntsc>FALSE</ntsc>", File.ReadAllText(xml));
+        MarkerStore.Save(media, new List<Marker>());
+        Assert.Empty(MarkerStore.Load(media));
+    }
+
+    [Fact]
+    public void ExportRangeKeepsItsEdgeFramesAndNumbersTheSequence()
+    {
+        var job = new ExportJob { FirstFrame = 10, LastFrame = 19, Fps = 10, Duration = 9, Output = "o", BaseName = "c", Format = ImageFormat.All[0] };
+        Assert.Equal((0.975, 1.975), (job.SeekStart, job.SeekEnd));
+        Assert.Equal(Path.Combine("o", "c_%04d.png"), job.Pattern);
+        job.LastFrame = 5;
+        Assert.Equal((0.0, 9.0), (job.SeekStart, job.SeekEnd));
+    }
+
+    [Fact]
+    public void TimeShowsHoursOnlyFromOneHour()
+    {
+        Assert.Equal("1:02:05", MainForm.FormatTime(3725.9));
+        Assert.Equal("01:05", MainForm.FormatTime(65));
+        Assert.Equal("00:00", MainForm.FormatTime(double.NaN));
+    }
+
+    [Fact]
+    public void SettingsComeBackAfterSaveAndLoad()
+    {
+        Settings.Set("lastDir", "/tmp/x");
+        Settings.Save();
+        typeof(Settings).GetField("_values", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+        Assert.Equal("/tmp/x", Settings.Get("lastDir", null));
+    }
+}
