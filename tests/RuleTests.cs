@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
 using FenviVio;
 using Xunit;
 
@@ -16,6 +18,47 @@ public class RuleTests
         Assert.Equal("00:10:00;00", MovTimecode.Format(17982, 30, true));
         Assert.Equal("00:01:00;02", MovTimecode.Format(1800, 30, true));
         Assert.Equal("00:01:12:00", MovTimecode.Format(1800, 25));
+    }
+
+    [Fact]
+    public void SonyTimecodeIsReadFromTheRtmdSampleAtTheVideoRate()
+    {
+        byte[] Moov(uint chunk) => Box("moov",
+            Box("trak", Box("mdia", Box("mdhd", N(0, 0, 0, 30000, 0)), Box("hdlr", N(0, 0), A("vide")),
+                Box("minf", Box("stbl", Box("stts", N(0, 1, 10, 1001)))))),
+            Box("trak", Box("mdia", Box("hdlr", N(0, 0), A("meta")),
+                Box("minf", Box("stbl", Box("stsd", N(0, 1, 16), A("rtmd"), N(0, 1)), Box("stco", N(0, 1, chunk)))))));
+        int size = Moov(0).Length;
+        var sample = new byte[18];
+        sample[12] = 1; sample[14] = 10; sample[17] = 2;
+        string path = Path.Combine(Player.TempDir(), "xavc.mp4");
+        File.WriteAllBytes(path, Moov((uint)size).Concat(sample).ToArray());
+        var tc = MovTimecode.Read(path);
+        Assert.Equal((17984L, 30, true), (tc.StartFrame, tc.Fps, tc.DropFrame));
+        sample[17] = 30;
+        File.WriteAllBytes(path, Moov((uint)size).Concat(sample).ToArray());
+        Assert.Null(MovTimecode.Read(path));
+    }
+
+    [Fact]
+    public void LastVideoSampleWithoutDurationBorrowsThePreviousOneEverywhere()
+    {
+        byte[] Moov(uint last, uint media, uint movie) => Box("moov", Box("mvhd", N(0, 0, 0, 600, movie)),
+            Box("trak", Box("tkhd", N(0, 0, 0, 1, 0, movie)), Box("edts", Box("elst", N(0, 1, movie, 0, 0x10000))),
+                Box("mdia", Box("mdhd", N(0, 0, 0, 25000, media)), Box("hdlr", N(0, 0), A("vide")),
+                    Box("minf", Box("stbl", Box("stts", N(0, 2, 99, 1000, 1, last)))))));
+        string path = Path.Combine(Player.TempDir(), "cero.mp4");
+        File.WriteAllBytes(path, Moov(0, 99000, 2400));
+        Mp4Fix.FixLastFrameDuration(path);
+        Assert.Equal(Moov(1000, 100000, 2424), File.ReadAllBytes(path));
+    }
+
+    static byte[] A(string s) => Encoding.ASCII.GetBytes(s);
+    static byte[] N(params uint[] v) => v.SelectMany(x => new[] { (byte)(x >> 24), (byte)(x >> 16), (byte)(x >> 8), (byte)x }).ToArray();
+    static byte[] Box(string type, params byte[][] body)
+    {
+        var b = body.SelectMany(x => x).ToArray();
+        return N((uint)b.Length + 8).Concat(A(type)).Concat(b).ToArray();
     }
 
     [Fact]
