@@ -28,15 +28,15 @@ public class RuleTests
                 Box("minf", Box("stbl", Box("stts", N(0, 1, 10, 1001)))))),
             Box("trak", Box("mdia", Box("hdlr", N(0, 0), A("meta")),
                 Box("minf", Box("stbl", Box("stsd", N(0, 1, 16), A("rtmd"), N(0, 1)), Box("stco", N(0, 1, chunk)))))));
-        int size = Moov(0).Length;
+        byte[] moov = Moov((uint)Moov(0).Length);
         var sample = new byte[18];
         sample[12] = 1; sample[14] = 10; sample[17] = 2;
         string path = Path.Combine(Player.TempDir(), "xavc.mp4");
-        File.WriteAllBytes(path, Moov((uint)size).Concat(sample).ToArray());
+        File.WriteAllBytes(path, moov.Concat(sample).ToArray());
         var tc = MovTimecode.Read(path);
         Assert.Equal((17984L, 30, true), (tc.StartFrame, tc.Fps, tc.DropFrame));
         sample[17] = 30;
-        File.WriteAllBytes(path, Moov((uint)size).Concat(sample).ToArray());
+        File.WriteAllBytes(path, moov.Concat(sample).ToArray());
         Assert.Null(MovTimecode.Read(path));
     }
 
