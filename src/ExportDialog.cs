@@ -16,6 +16,7 @@ namespace FenviVio
         readonly TextButton _cancel;
         readonly System.Diagnostics.Stopwatch _sw = new System.Diagnostics.Stopwatch();
         readonly Exporter _exp;
+        bool _finished;
 
         public ExportDialog(ExportJob job)
         {
@@ -61,7 +62,7 @@ namespace FenviVio
             };
             // Any error, including "cancelled", closes the dialog with Cancel; the caller reads
             // the text from Error.
-            _exp.Finished += err => { Error = err; DialogResult = err == null ? DialogResult.OK : DialogResult.Cancel; Close(); };
+            _exp.Finished += err => { _finished = true; Error = err; DialogResult = err == null ? DialogResult.OK : DialogResult.Cancel; Close(); };
         }
 
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); Theme.ApplyTitleBar(this); }
@@ -73,10 +74,12 @@ namespace FenviVio
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // No se puede cerrar mientras se genera: cancelar primero.
-            if (DialogResult == System.Windows.Forms.DialogResult.None)
+            // A modal dialog's close button sets DialogResult to Cancel before this runs, so the
+            // export's own end is what allows the close.
+            if (!_finished)
             {
                 // Closing is refused and turned into a cancel; the real close happens when
-                // Finished sets DialogResult.
+                // Finished arrives.
                 e.Cancel = true; _cancel.Enabled = false; _exp.Cancel();
             }
             base.OnFormClosing(e);

@@ -127,8 +127,8 @@ namespace FenviVio
                 if (await StoreLicense.PurchaseAsync(Handle)) Osd("¡Gracias por comprar FenviVio!");
             };
             StoreLicense.Changed += () => { if (IsHandleCreated) BeginInvoke(new Action(ApplyLicense)); };
-            _home.MouseDoubleClick += (s, e) => { if (_home.AudioMode) ToggleFullscreen(); };
-            _home.MouseClick += (s, e) => { if (_home.AudioMode && e.Button == MouseButtons.Left) TogglePlay(); };
+            _home.MouseDoubleClick += (s, e) => { if (_home.AudioMode) OnClientMessage(new[] { "dt-dblclick" }); };
+            _home.MouseClick += (s, e) => { if (_home.AudioMode && e.Button == MouseButtons.Left) OnClientMessage(new[] { "dt-click" }); };
 
             _stage.Controls.Add(_video);
             _stage.Controls.Add(_home);
@@ -272,6 +272,7 @@ namespace FenviVio
                 right -= gap + ((c == _lblSpeed || c == _btnLoop) ? Ui.S(4) : 0);
             }
             _vol.Visible = _row.ClientSize.Width > Ui.S(900);
+            if (!_vol.Visible) _btnMute.Left = _vol.Right - _btnMute.Width;
             _lblFrame.Visible = left + _lblFrame.Width < (_vol.Visible ? _vol.Left - Ui.S(12) : _btnMute.Left - Ui.S(12));
             _lblFrame.Location = new Point(left, (h - _lblFrame.Height) / 2);
         }
@@ -484,7 +485,7 @@ namespace FenviVio
                 long total = _frameCount > 0 ? _frameCount : (long)Math.Round(_duration * _fps);
                 long cur = (long)Math.Floor(_time * _fps + 0.01);
                 if (total > 0) cur = Math.Min(cur, total - 1);
-                string tc = _tc != null ? MovTimecode.Format(_tc.StartFrame + cur, _tc.Fps)
+                string tc = _tc != null ? MovTimecode.Format(_tc.StartFrame + cur, _tc.Fps, _tc.DropFrame)
                                         : MovTimecode.Format(cur, (int)Math.Round(_fps));
                 _lblFrame.SetText($"Fotograma {cur + 1} / {total}    {tc}");
             }
@@ -536,7 +537,7 @@ namespace FenviVio
                 if (_frameCount > 0) rows.Add(("Fotogramas", _frameCount.ToString(Inv)));
                 rows.Add(("Píxel", G("video-params/hw-pixelformat") ?? G("video-params/pixelformat")));
                 rows.Add(("Color", G("video-params/colormatrix")));
-                if (_tc != null) rows.Add(("Timecode", MovTimecode.Format(_tc.StartFrame, _tc.Fps)));
+                if (_tc != null) rows.Add(("Timecode", MovTimecode.Format(_tc.StartFrame, _tc.Fps, _tc.DropFrame)));
                 string hw = G("hwdec-current");
                 rows.Add(("Decodificación", string.IsNullOrEmpty(hw) || hw == "no" ? "Software (CPU)" : "Hardware (" + hw + ")"));
             }
@@ -632,7 +633,7 @@ namespace FenviVio
                 case "vol-down": SetVolume(_volume - 5); break;
                 case "mute": Set("mute", _muted ? "no" : "yes"); Osd(_muted ? $"Volumen {_volume:0} %" : "Silenciado"); break;
                 case "fullscreen": ToggleFullscreen(); break;
-                case "escape": if (_fullscreen) ToggleFullscreen(); else _side.Visible = false; break;
+                case "escape": if (_fullscreen) ToggleFullscreen(); else { _side.Visible = false; UpdateButtons(); } break;
                 case "start": if (_loaded) Command("seek", "0", "absolute+exact"); break;
                 case "end": if (_loaded) Command("seek", "100", "absolute-percent+exact"); break;
                 case "slower": StepSpeed(-1); break;

@@ -205,10 +205,10 @@ namespace FenviVio
             };
             // In audio mode the home panel stands in for the video surface, so it takes over
             // double click for fullscreen and left click for play/pause.
-            _home.MouseDoubleClick += (s, e) => { if (_home.AudioMode) ToggleFullscreen(); };
+            _home.MouseDoubleClick += (s, e) => { if (_home.AudioMode) OnClientMessage(new[] { "dt-dblclick" }); };
             _home.MouseClick += (s, e) =>
             {
-                if (_home.AudioMode && e.Button == MouseButtons.Left) TogglePlay();
+                if (_home.AudioMode && e.Button == MouseButtons.Left) OnClientMessage(new[] { "dt-click" });
             };
 
             _stage.Controls.Add(_video);
@@ -417,6 +417,8 @@ namespace FenviVio
             // On a narrow row the volume slider is hidden, and the mute button plus the wheel and
             // arrow keys still control volume.
             _vol.Visible = _row.ClientSize.Width > Ui.S(900);
+            // The mute button then moves right into the slider's place.
+            if (!_vol.Visible) _btnMute.Left = _vol.Right - _btnMute.Width;
 
             // el contador de fotogramas llena lo que hay en medio
             _lblFrame.Visible = x + _lblFrame.Width < _vol.Left - Ui.S(12) ||
@@ -755,7 +757,7 @@ namespace FenviVio
                 case "marker-next": JumpMarker(1); break;
                 case "fullscreen": ToggleFullscreen(); break;
                 // Escape leaves fullscreen first; outside fullscreen it closes the side panel.
-                case "escape": if (_fullscreen) ToggleFullscreen(); else _side.Visible = false; break;
+                case "escape": if (_fullscreen) ToggleFullscreen(); else { _side.Visible = false; UpdateButtons(); } break;
                 case "start": if (_loaded) Command("seek", "0", "absolute+exact"); break;
                 // "end" seeks to 100 percent of the file, which keep-open holds on its final
                 // frame.

@@ -148,13 +148,21 @@ namespace FenviVio {
             return ((ulong)BE32(b, o) << 32) | BE32(b, o + 4);
         }
 
-        // HH:MM:SS:FF a partir del frame absoluto del clip y su fps.
-        public static string Format(long frame, int fps) {
+        // HH:MM:SS:FF a partir del frame absoluto del clip y su fps (HH:MM:SS;FF en drop-frame).
+        public static string Format(long frame, int fps, bool drop = false) {
             if (fps <= 0) fps = 25;
             if (frame < 0) frame = 0;
+            drop = drop && (fps == 30 || fps == 60);
+            if (drop) {
+                // Drop-frame skips fps/15 labels each minute except every tenth: put them back.
+                int dpm = fps / 15;
+                long per10 = fps * 600L - dpm * 9, perMin = fps * 60L - dpm;
+                long d = frame / per10, m = frame % per10;
+                frame += dpm * 9 * d + (m > dpm ? dpm * ((m - dpm) / perMin) : 0);
+            }
             long f = frame % fps;
             long s = frame / fps;
-            return string.Format("{0:00}:{1:00}:{2:00}:{3:00}", s / 3600, (s / 60) % 60, s % 60, f);
+            return string.Format(drop ? "{0:00}:{1:00}:{2:00};{3:00}" : "{0:00}:{1:00}:{2:00}:{3:00}", s / 3600, (s / 60) % 60, s % 60, f);
         }
     }
 }

@@ -169,8 +169,9 @@ namespace FenviVio
         }
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
-            // Control characters pass so Backspace and clipboard shortcuts still work.
-            if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar)) e.Handled = true;
+            // Only ASCII digits, the ones Value parses, and control characters pass, so Backspace
+            // and clipboard shortcuts still work.
+            if (!char.IsControl(e.KeyChar) && (e.KeyChar < '0' || e.KeyChar > '9')) e.Handled = true;
             base.OnKeyPress(e);
         }
         /// <summary>
