@@ -177,9 +177,9 @@ namespace FenviVio
                 };
                 m.EndFile += (reason, err) =>
                 {
-                    // An end reason of 4 is treated as an encoding error; any other reason ends
-                    // the wait without one.
-                    if (reason == 4) error = "Error de codificación: " + Mpv.ErrorString(err);
+                    // An error end is an encoding error; any other reason ends the wait without
+                    // one.
+                    if (reason == Mpv.EndError) error = "Error de codificación: " + Mpv.ErrorString(err);
                     done.Set();
                 };
                 // Shutdown also releases the wait, so a load that never reaches end-of-file cannot

@@ -390,16 +390,16 @@ namespace FenviVio
             mpv.ClientMessage += OnClientMessage;
             mpv.Initialize();
 
-            mpv.Observe("time-pos", 5);
-            mpv.Observe("duration", 5);
-            mpv.Observe("pause", 3);
-            mpv.Observe("eof-reached", 3);
-            mpv.Observe("volume", 5);
-            mpv.Observe("mute", 3);
-            mpv.Observe("speed", 5);
-            mpv.Observe("estimated-frame-number", 4);
-            mpv.Observe("estimated-frame-count", 4);
-            mpv.Observe("container-fps", 5);
+            mpv.Observe("time-pos", Mpv.FormatDouble);
+            mpv.Observe("duration", Mpv.FormatDouble);
+            mpv.Observe("pause", Mpv.FormatFlag);
+            mpv.Observe("eof-reached", Mpv.FormatFlag);
+            mpv.Observe("volume", Mpv.FormatDouble);
+            mpv.Observe("mute", Mpv.FormatFlag);
+            mpv.Observe("speed", Mpv.FormatDouble);
+            mpv.Observe("estimated-frame-number", Mpv.FormatInt64);
+            mpv.Observe("estimated-frame-count", Mpv.FormatInt64);
+            mpv.Observe("container-fps", Mpv.FormatDouble);
         }
 
         /// <summary>Escribe los atajos y los clics en un archivo input.conf. Cada uno envía un

@@ -565,16 +565,16 @@ namespace FenviVio
             // The second argument pairs with the type OnProperty casts to: the flag properties
             // (pause, eof-reached, mute) are read as bool, the two frame properties as long, and
             // the rest as double.
-            mpv.Observe("time-pos", 5);
-            mpv.Observe("duration", 5);
-            mpv.Observe("pause", 3);
-            mpv.Observe("eof-reached", 3);
-            mpv.Observe("volume", 5);
-            mpv.Observe("mute", 3);
-            mpv.Observe("speed", 5);
-            mpv.Observe("estimated-frame-number", 4);
-            mpv.Observe("estimated-frame-count", 4);
-            mpv.Observe("container-fps", 5);
+            mpv.Observe("time-pos", Mpv.FormatDouble);
+            mpv.Observe("duration", Mpv.FormatDouble);
+            mpv.Observe("pause", Mpv.FormatFlag);
+            mpv.Observe("eof-reached", Mpv.FormatFlag);
+            mpv.Observe("volume", Mpv.FormatDouble);
+            mpv.Observe("mute", Mpv.FormatFlag);
+            mpv.Observe("speed", Mpv.FormatDouble);
+            mpv.Observe("estimated-frame-number", Mpv.FormatInt64);
+            mpv.Observe("estimated-frame-count", Mpv.FormatInt64);
+            mpv.Observe("container-fps", Mpv.FormatDouble);
         }
 
         // Teclado y ratón a través de script-message: mpv los entrega en el hilo de
@@ -691,8 +691,7 @@ namespace FenviVio
 
         private void OnEndFile(int reason, int error)
         {
-            // mpv_event_end_file.reason == MPV_END_FILE_REASON_ERROR
-            if (reason == 4)
+            if (reason == Mpv.EndError)
             {
                 string name = Path.GetFileName(Current ?? "");
                 MessageBox.Show(this,
