@@ -277,7 +277,7 @@ namespace FenviVio
             int arrow = Ui.S(32);
             TextRenderer.DrawText(g, text, Font, new Rectangle(Ui.S(12), 0, Width - Ui.S(12) - arrow, Height), Theme.Text,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-            TextRenderer.DrawText(g, FenviVio.Glyph.ChevronDown, Ui.IconsBig, new Rectangle(Width - arrow, 0, arrow, Height), Theme.Muted,
+            TextRenderer.DrawText(g, Glyph.ChevronDown, Ui.IconsBig, new Rectangle(Width - arrow, 0, arrow, Height), Theme.Muted,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
     }

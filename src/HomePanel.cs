@@ -90,7 +90,7 @@ namespace FenviVio {
                 using (var circ = new SolidBrush(Theme.Accent))
                     g.FillEllipse(circ, cx - r / 2f, cy - r / 2f - Ui.S(30), r, r);
                 using (var bf = new Font(Ui.IconsBig.FontFamily, 34f))
-                    TextRenderer.DrawText(g, "\uE8D6", bf, new Rectangle((int)(cx - r / 2f), (int)(cy - r / 2f - Ui.S(30)), (int)r, (int)r), Theme.OnAccent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, Glyph.Audio, bf, new Rectangle((int)(cx - r / 2f), (int)(cy - r / 2f - Ui.S(30)), (int)r, (int)r), Theme.OnAccent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 // 20 scaled px margins on each side; long names wrap within 60 scaled px and end
                 // in an ellipsis.
                 TextRenderer.DrawText(g, _audioName, Ui.Lead, new Rectangle(Ui.S(20), cy + Ui.S(46), Width - Ui.S(40), Ui.S(60)), Theme.Text, tf | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);

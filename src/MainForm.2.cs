@@ -154,18 +154,18 @@ namespace FenviVio
             _bar.Controls.Add(_seek);
             _bar.Padding = new Padding(Ui.S(6), Ui.S(4), Ui.S(6), Ui.S(4));
 
-            _btnPrev = Btn("\uE892", "Anterior (P)", () => PlayIndex(_index - 1), 36);
-            _btnFrameBack = Btn("\uE76B", "Fotograma anterior ( , )", () => Dispatch("frame-back"), 36);
-            _btnPlay = Btn("\uE768", "Reproducir / Pausa (Espacio)", TogglePlay, 44);
+            _btnPrev = Btn(Glyph.Previous, "Anterior (P)", () => PlayIndex(_index - 1), 36);
+            _btnFrameBack = Btn(Glyph.StepBack, "Fotograma anterior ( , )", () => Dispatch("frame-back"), 36);
+            _btnPlay = Btn(Glyph.Play, "Reproducir / Pausa (Espacio)", TogglePlay, 44);
             _btnPlay.Accent = true;
-            _btnFrameFwd = Btn("\uE76C", "Fotograma siguiente ( . )", () => Dispatch("frame-fwd"), 36);
-            _btnNext = Btn("\uE893", "Siguiente (N)", () => PlayIndex(_index + 1), 36);
+            _btnFrameFwd = Btn(Glyph.StepForward, "Fotograma siguiente ( . )", () => Dispatch("frame-fwd"), 36);
+            _btnNext = Btn(Glyph.Next, "Siguiente (N)", () => PlayIndex(_index + 1), 36);
 
             _lblTime = new FlatLabel(Ui.Mono, false);
             _lblFrame = new FlatLabel(Ui.Mono, true);
             _tips.SetToolTip(_lblFrame, "Fotograma actual / total  ·  Timecode");
 
-            _btnMute = Btn("\uE767", "Silenciar (M)", () => Dispatch("mute"), 36);
+            _btnMute = Btn(Glyph.Volume, "Silenciar (M)", () => Dispatch("mute"), 36);
             _vol = new VolumeSlider { Value = _volume };
             _vol.ValueChanged += val => { _volume = val; Set("volume", val.ToString("0", Inv)); if (_muted) Set("mute", "no"); };
             _tips.SetToolTip(_vol, "Volumen (↑ ↓, rueda del ratón). La marca es el 100 % (volumen original); a la derecha se amplifica hasta 200 %");
@@ -187,13 +187,13 @@ namespace FenviVio
                 _speedMenu.Show(_lblSpeed, new Point(0, -_speedMenu.PreferredSize.Height));
             };
 
-            _btnLoop = Btn("\uE8EE", "Repetir (L)", () => Dispatch("loop"), 36);
-            _btnInfo = Btn("\uE946", "Información del archivo (I)", () => Dispatch("info"), 36);
-            _btnList = Btn("\uE8FD", "Lista de reproducción (Tab)", () => Dispatch("playlist"), 36);
-            _btnExport = Btn("\uE896", "Exportar: MP4 o secuencia de imágenes (E)", () => Dispatch("export"), 36);
-            _btnOpen = Btn("\uE8E5", "Abrir (O)", () => OpenDialog(true), 36);
-            _btnTheme = Btn(Theme.Dark ? "\uE706" : "\uE708", "Tema claro / oscuro (T)", () => Dispatch("theme"), 36);
-            _btnFull = Btn("\uE740", "Pantalla completa (F)", ToggleFullscreen, 36);
+            _btnLoop = Btn(Glyph.Loop, "Repetir (L)", () => Dispatch("loop"), 36);
+            _btnInfo = Btn(Glyph.Info, "Información del archivo (I)", () => Dispatch("info"), 36);
+            _btnList = Btn(Glyph.List, "Lista de reproducción (Tab)", () => Dispatch("playlist"), 36);
+            _btnExport = Btn(Glyph.Save, "Exportar: MP4 o secuencia de imágenes (E)", () => Dispatch("export"), 36);
+            _btnOpen = Btn(Glyph.Open, "Abrir (O)", () => OpenDialog(true), 36);
+            _btnTheme = Btn(Theme.Dark ? Glyph.Sun : Glyph.Moon, "Tema claro / oscuro (T)", () => Dispatch("theme"), 36);
+            _btnFull = Btn(Glyph.FullScreen, "Pantalla completa (F)", ToggleFullscreen, 36);
 
             _row.Controls.AddRange(new Control[]
             {
@@ -494,8 +494,8 @@ namespace FenviVio
 
         private void UpdateButtons()
         {
-            _btnPlay.Glyph = _paused || !_loaded ? "\uE768" : "\uE769";
-            _btnMute.Glyph = _muted || _volume <= 0 ? "\uE74F" : "\uE767";
+            _btnPlay.Glyph = _paused || !_loaded ? Glyph.Play : Glyph.Pause;
+            _btnMute.Glyph = _muted || _volume <= 0 ? Glyph.Mute : Glyph.Volume;
             _btnLoop.Toggled = _loop;
             _btnBoost.Toggled = _boost;
             _btnInfo.Toggled = _side.Visible && _side.Current == SidePanel.Mode.Info;
@@ -503,8 +503,8 @@ namespace FenviVio
             _btnPrev.Enabled = _index > 0;
             _btnNext.Enabled = _index >= 0 && _index < _playlist.Count - 1;
             _btnFrameBack.Enabled = _btnFrameFwd.Enabled = _btnExport.Enabled = _loaded;
-            _btnFull.Glyph = _fullscreen ? "\uE73F" : "\uE740";
-            _btnTheme.Glyph = Theme.Dark ? "\uE706" : "\uE708";
+            _btnFull.Glyph = _fullscreen ? Glyph.ExitFullScreen : Glyph.FullScreen;
+            _btnTheme.Glyph = Theme.Dark ? Glyph.Sun : Glyph.Moon;
         }
 
         private void RefreshInfo()
