@@ -43,7 +43,7 @@ namespace FenviVio
             bool seq = j.Kind == ExportKind.Sequence;
             // Escribimos primero en un directorio/archivo temporal y, solo al terminar
             // bien, lo movemos al sitio definitivo. Así nunca queda nada a medias.
-            string temp = seq ? j.Output + ".part" : j.Output + ".part";
+            string temp = j.Output + ".part";
             string error = null;
             try
             {

@@ -439,12 +439,12 @@ namespace FenviVio
                 case "estimated-frame-number": _frame = v is long l ? l : -1; UpdateTimeUi(); break;
                 case "estimated-frame-count": _frameCount = v is long l2 ? l2 : 0; UpdateTimeUi(); break;
                 case "container-fps": _fps = v is double d4 ? d4 : 0; UpdateTimeUi(); break;
-                case "pause": _paused = v is bool b && b; UpdateButtons(); break;
-                case "mute": _muted = v is bool b2 && b2; UpdateButtons(); break;
+                case "pause": _paused = v is true; UpdateButtons(); break;
+                case "mute": _muted = v is true; UpdateButtons(); break;
                 case "volume": if (v is double d5) { _volume = d5; _vol.Value = d5; } break;
                 case "speed": if (v is double d6) { _speed = d6; _lblSpeed.SetText(d6.ToString("0.##", Inv) + "×"); } break;
                 case "eof-reached":
-                    _eof = v is bool b3 && b3;
+                    _eof = v is true;
                     if (_eof && !_loop && _index >= 0 && _index < _playlist.Count - 1)
                         PlayIndex(_index + 1);
                     UpdateButtons();
@@ -482,7 +482,7 @@ namespace FenviVio
 
             if (_loaded && _hasVideo && _fps > 0)
             {
-                long total = _frameCount > 0 ? _frameCount : (long)Math.Round(_duration * _fps);
+                long total = TotalFrames;
                 long cur = (long)Math.Floor(_time * _fps + 0.01);
                 if (total > 0) cur = Math.Min(cur, total - 1);
                 string tc = _tc != null ? MovTimecode.Format(_tc.StartFrame + cur, _tc.Fps, _tc.DropFrame)

@@ -537,7 +537,7 @@ namespace FenviVio
             mpv.SetOption("volume", _volume.ToString("0", Inv));
             // Se amplifica hasta 200 %; por encima de la marca (volumen original)
             // el sonido puede saturar (recortar picos).
-            mpv.SetOption("volume-max", 200.0.ToString("0", Inv));
+            mpv.SetOption("volume-max", "200");
             // When boost was saved as on, the filter is applied from the first file, and the B
             // action toggles it later.
             if (_boost) mpv.SetOption("af", BoostFilter);
@@ -654,12 +654,12 @@ namespace FenviVio
                 // Marker cues sit on the seek bar at frame / fps seconds, so they are redrawn
                 // whenever the frame rate becomes known or changes.
                 case "container-fps": _fps = v as double? ?? 0; UpdateTimeUi(); RefreshMarkers(); break;
-                case "pause": _paused = v is bool && (bool)v; UpdateButtons(); break;
-                case "mute": _muted = v is bool && (bool)v; UpdateButtons(); break;
+                case "pause": _paused = v is true; UpdateButtons(); break;
+                case "mute": _muted = v is true; UpdateButtons(); break;
                 case "volume": if (v is double vv) { _volume = vv; _vol.Value = vv; } break;
                 case "speed": if (v is double ss) { _speed = ss; _lblSpeed.SetText(ss.ToString("0.##", Inv) + "×"); } break;
                 case "eof-reached":
-                    _eof = v is bool && (bool)v;
+                    _eof = v is true;
                     // Auto-advance: at the end, with loop off and another entry after this one,
                     // the next entry plays; for example, index 1 of 3 moves on to index 2, while
                     // the last entry stays paused on its final frame.
@@ -1379,9 +1379,9 @@ namespace FenviVio
 
             if (_loaded && _hasVideo && _fps > 0)
             {
-                // Uses the same total and floor-plus-0.01 rule as TotalFrames and CurrentFrame, so
-                // the counter agrees with the frame that marks and markers take.
-                long total = _frameCount > 0 ? _frameCount : (long)Math.Round(_duration * _fps);
+                // Uses TotalFrames and the same floor-plus-0.01 rule as CurrentFrame, so the
+                // counter agrees with the frame that marks and markers take.
+                long total = TotalFrames;
                 long f = (long)Math.Floor(_time * _fps + 0.01);
                 if (total > 0) f = Math.Min(f, total - 1);
                 string tc = _tc != null
@@ -1545,10 +1545,9 @@ namespace FenviVio
             if (pos != _lastMouse) { _lastMouse = pos; _lastMove = DateTime.Now; }
             if (!_fullscreen) return;
 
-            var pt = pos;
             // The bar counts as near when the cursor is within the bar's height plus a 40-unit
             // margin of the bottom of the screen.
-            bool nearBar = pt.Y > Bounds.Bottom - _bar.Height - Ui.S(40);
+            bool nearBar = pos.Y > Bounds.Bottom - _bar.Height - Ui.S(40);
             // The bar hides only after 2.5 s without mouse movement while playing, away from the
             // bottom edge and not during a seek-bar drag.
             bool idle = (DateTime.Now - _lastMove).TotalMilliseconds > 2500 && !_paused && !nearBar && !_seek.Dragging;
