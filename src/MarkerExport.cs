@@ -231,7 +231,7 @@ namespace FenviVio
         /// The full <c>&lt;file&gt;</c> definition. Everywhere else the media
         /// is referenced by id="file-1" alone.
         /// </summary>
-        static void FileElement(StringBuilder sb, MarkerClip c, string rate, string name, long n, int srcTcFps, string ind)
+        static void FileElement(StringBuilder sb, MarkerClip c, string rate, string name, long dur, int srcTcFps, string ind)
         {
             // ind prefixes every line so the block nests at the caller's depth.
             sb.Append(ind).Append("<file id=\"file-1\">\r\n");
@@ -239,8 +239,8 @@ namespace FenviVio
             // The URL is escaped as well, since a path can contain an ampersand.
             sb.Append(ind).Append("  <pathurl>" + X(PathUrl(c.Path)) + "</pathurl>\r\n");
             sb.Append(ind).Append("  " + rate + "\r\n");
-            // n is the clip duration, already raised to at least one frame by the caller.
-            sb.Append(ind).Append("  <duration>" + n + "</duration>\r\n");
+            // The caller has already raised the duration to at least one frame.
+            sb.Append(ind).Append("  <duration>" + dur + "</duration>\r\n");
             // The timecode string uses the source's own rate and drop flag, while the rate element
             // beside it keeps the timeline timebase. For example, SourceTcFrame 107892 at 30 with
             // drop set reads 01:00:00;00 and DF.

@@ -77,12 +77,11 @@ namespace FenviVio {
                 // last - 4 is the delta of the previous entry.
                 uint prev = U32(b, last - 4);
                 if (prev == 0) continue;
-                // This is the sample count of the last entry; every sample in it gets the borrowed
-                // delta.
-                uint sampleDur = U32(b, last);
+                // Every sample of the last entry gets the borrowed delta.
+                uint sampleCount = U32(b, last);
                 W32(b, last + 4, prev);
                 // Example: a previous delta of 1001 and 1 zero-length sample add 1001 media units.
-                long extra = (long)prev * sampleDur;
+                long extra = (long)prev * sampleCount;
                 int md = mdhd.Item1;
                 bool mdV1 = b[md] == 1;
                 long mediaTs = U32(b, md + (mdV1 ? 20 : 12));
@@ -120,8 +119,8 @@ namespace FenviVio {
                     int entry = e + 8, entrySize = eV1 ? 20 : 12;
                     for (int i = 0; i < ec && entry + entrySize <= elst.Item2; i++) {
                         // The version 0 media time goes through int so 0xFFFFFFFF reads as -1.
-                        long sd = eV1 ? (long)U64(b, entry + 8) : (int)U32(b, entry + 4);
-                        if (sd >= 0) {   // omite las entradas vacías (media time -1)
+                        long mediaTime = eV1 ? (long)U64(b, entry + 8) : (int)U32(b, entry + 4);
+                        if (mediaTime >= 0) {   // omite las entradas vacías (media time -1)
                             if (eV1) W64(b, entry, U64(b, entry) + (ulong)trackSeg);
                             else W32(b, entry, (uint)((long)U32(b, entry) + trackSeg));
                             break;
