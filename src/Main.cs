@@ -1,7 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Windows.Forms;
-
 namespace FenviVio
 {
     internal enum ExportKind { Mp4, AudioM4a, Sequence }

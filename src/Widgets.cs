@@ -1,10 +1,8 @@
-#nullable disable
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace FenviVio
 {
