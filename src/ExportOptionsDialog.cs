@@ -223,8 +223,7 @@ namespace FenviVio
             {
                 Hide(_lblFrom, _from, _lblTo, _to);
             }
-            bool valid;
-            _summary.SetText(Summary(out valid));
+            _summary.SetText(Summary(out _));
             Place(_summary, Ui.S(20), Ui.S(0));
             Place(_hint, Ui.S(20), Ui.S(12));
 

@@ -1433,10 +1433,9 @@ namespace FenviVio
             rows.Add(("Formato", FriendlyFormat(Get("file-format"), fi.Extension)));
             rows.Add(("Tamaño", FormatBytes(fi.Exists ? fi.Length : 0)));
 
-            double dur = 0;
             // The duration is read again straight from mpv, and the cached _duration is used when
             // that read fails or gives 0.
-            double.TryParse(Get("duration"), NumberStyles.Float, Inv, out dur);
+            double.TryParse(Get("duration"), NumberStyles.Float, Inv, out double dur);
             rows.Add(("Duración", FormatTime(dur > 0 ? dur : _duration)));
 
             if (_hasVideo)

@@ -87,7 +87,7 @@ namespace FenviVio {
                 long mediaTs = U32(b, md + (mdV1 ? 20 : 12));
                 int mediaOff = md + (mdV1 ? 24 : 16);
                 if (mdV1) W64(b, mediaOff, (ulong)((long)U64(b, mediaOff) + extra));
-                else W32(b, mediaOff, (uint)((long)U32(b, mediaOff) + extra));
+                else W32(b, mediaOff, (uint)(U32(b, mediaOff) + extra));
                 // Converts media units to movie units: 1001 at media timescale 30000 with movie
                 // timescale 600 gives 20.02, rounded to 20. A media timescale of 0 adds nothing
                 // instead of dividing by zero.
@@ -122,7 +122,7 @@ namespace FenviVio {
                         long mediaTime = eV1 ? (long)U64(b, entry + 8) : (int)U32(b, entry + 4);
                         if (mediaTime >= 0) {   // omite las entradas vacías (media time -1)
                             if (eV1) W64(b, entry, U64(b, entry) + (ulong)trackSeg);
-                            else W32(b, entry, (uint)((long)U32(b, entry) + trackSeg));
+                            else W32(b, entry, (uint)(U32(b, entry) + trackSeg));
                             break;
                         }
                         entry += entrySize;
